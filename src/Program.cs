@@ -8,16 +8,18 @@ namespace SysI
 {
     internal class Program
     {
+        private static readonly string SiteUrl = Environment.GetEnvironmentVariable("SYSI_URL") ?? "https://live.sysinternals.com/";
+
         private static void Main(string[] args)
         {
             var options = new Options(args);
             if (options.help)
             {
-                ShowTools("https://live.sysinternals.com/", options.terse);
+                ShowTools(SiteUrl, options.terse);
             }
             else if (options.allFiles)
             {
-                GetAllTools("https://live.sysinternals.com/", options.forceDownload);
+                GetAllTools(SiteUrl, options.forceDownload);
             }
             else
             {
@@ -37,7 +39,7 @@ namespace SysI
                     client.Proxy.Credentials = CredentialCache.DefaultCredentials;
                     try
                     {
-                        client.DownloadFile("https://live.sysinternals.com/" + fileName, fileName);
+                        client.DownloadFile(SiteUrl + fileName, fileName);
                     }
                     catch (WebException ex)
                     {
@@ -58,7 +60,7 @@ namespace SysI
             {
                 process.EnableRaisingEvents = false;
 
-                process.StartInfo.FileName = fileName;
+                process.StartInfo.FileName = Path.GetFullPath(fileName);
                 process.StartInfo.Arguments = newArgs;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = false;
@@ -86,7 +88,7 @@ namespace SysI
                     {
                         try
                         {
-                            client.DownloadFile("https://live.sysinternals.com/" + fileName, fileName);
+                            client.DownloadFile(url + fileName, fileName);
                         }
                         catch (WebException ex)
                         {
