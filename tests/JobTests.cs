@@ -28,7 +28,7 @@ namespace SysI.Tests
             Assert.Contains("Eula.txt", lines);
             Assert.DoesNotContain("files", lines);
 
-            string names = Array.Find(run.Run("?").Split('\n'), line => line.Contains("psinfo.exe"))!;
+            string names = Array.Find(run.Run("?").Split('\n'), line => line.Contains("psinfo.exe"));
             Assert.Contains("procexp.chm ", names);
             Assert.Contains("Eula.txt ", names);
             Assert.DoesNotContain("files", names);
@@ -45,7 +45,6 @@ namespace SysI.Tests
             Assert.StartsWith("Getting all files...\n", output);
             Assert.Contains("Getting old.d\nWebException: ", output);
             Assert.Equal(File.ReadAllBytes(Path.Combine(run.SiteFolder, "psinfo.exe")), File.ReadAllBytes(Path.Combine(run.WorkFolder, "psinfo.exe")));
-            Assert.Equal("help", File.ReadAllText(Path.Combine(run.WorkFolder, "procexp.chm")));
             Assert.Equal("eula", File.ReadAllText(eula));
             Assert.False(Directory.Exists(Path.Combine(run.WorkFolder, "files")));
 

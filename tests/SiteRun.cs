@@ -43,7 +43,7 @@ namespace SysI.Tests
                 RedirectStandardOutput = true,
             };
             info.Environment["SYSI_URL"] = url;
-            return Process.Start(info)!;
+            return Process.Start(info);
         }
 
         public void Dispose()
