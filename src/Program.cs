@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -65,7 +66,14 @@ namespace SysI
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = false;
 
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception ex)
+                {
+                    Console.WriteLine("Win32Exception: " + ex.Message);
+                }
             }
         }
 
@@ -193,7 +201,7 @@ namespace SysI
                 {
                     var other = new string[args.Length - 1];
                     Array.Copy(args, 1, other, 0, args.Length - 1);
-                    newArgs = string.Join(" ", other);
+                    newArgs = string.Join(" ", Array.ConvertAll(other, arg => arg.Contains(" ") ? "\"" + Regex.Replace(arg, @"(\\+)$", "$1$1") + "\"" : arg));
                 }
                 else newArgs = "";
                 forceDownload = false;

@@ -64,16 +64,20 @@ namespace SysI.Tests
             var output = run.Run("psinfo", "a", "b");
             Assert.True(File.Exists(tool));
             Assert.DoesNotContain("(Tool is already downloaded.)", output);
-            Assert.Contains("Tool ran with: a b", output);
+            Assert.Contains("Tool ran with: a, b", output);
 
             output = run.Run("psinfo", "c");
             Assert.Contains("(Tool is already downloaded.)", output);
             Assert.Contains("Tool ran with: c", output);
+            Assert.Contains(@"Tool ran with: C:\my dir\, e", run.Run("psinfo", @"""C:\my dir\\""", "e"));
 
             File.WriteAllText(tool, "not a tool");
             output = run.Run("psinfo!", "d");
             Assert.Contains("Tool ran with: d", output);
             Assert.Equal(File.ReadAllBytes(Path.Combine(run.SiteFolder, "psinfo.exe")), File.ReadAllBytes(tool));
+
+            Assert.StartsWith("Win32Exception: ", run.Run("Eula.txt"));
+            Assert.Equal("eula", File.ReadAllText(Path.Combine(run.WorkFolder, "Eula.txt")));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace Tool
     {
         private static void Main(string[] args)
         {
-            Console.WriteLine("Tool ran with: " + string.Join(" ", args));
+            Console.WriteLine("Tool ran with: " + string.Join(", ", args));
         }
     }
 }
