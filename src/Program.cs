@@ -168,8 +168,7 @@ namespace SysI
                 html = client.DownloadString(url);
             }
             var regex = new Regex(@"<A HREF=""(/[^""]+)"">([^<]+)</A>");
-            var matches = regex.Matches(html);
-            return matches;
+            return regex.Matches(html);
         }
     }
 
